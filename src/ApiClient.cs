@@ -147,7 +147,7 @@ namespace SysaRio {
         /// give 60 minutes and a refresh due at 08:45. If either time is missing, refreshDueUtc
         /// stays DateTime.MinValue, so a refresh is due at once whenever CanRefresh allows.
         /// </summary>
-        public static ApiClient Resume(Settings saved, HttpMessageHandler handler)
+        public static ApiClient Resume(Settings saved, HttpMessageHandler handler = null)
         {
             var c = new ApiClient(saved.BaseUrl, saved.Username, handler);
             c.token = saved.Token;
@@ -217,7 +217,7 @@ namespace SysaRio {
         /// locked facility; anything else gets the server message or the transport error.
         /// </summary>
         public static async Task<ApiClient> LoginAsync(string baseUrl, string username, string password,
-            HttpMessageHandler handler)
+            HttpMessageHandler handler = null)
         {
             var c = new ApiClient(baseUrl, username, handler);
             var body = new JavaScriptSerializer().Serialize(new Dictionary<string, string> {

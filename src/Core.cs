@@ -287,6 +287,14 @@ namespace SysaRio
         /// them in place changes both entries.
         /// </summary>
         public HistoryEntry Copy() { return (HistoryEntry)MemberwiseClone(); }
+
+        /// <summary>Mục gửi mới từ một file trang gửi xuống: {path, txnType}.</summary>
+        public static HistoryEntry Prepared(Dictionary<string, object> file)
+        {
+            file.TryGetValue("path", out object path);
+            file.TryGetValue("txnType", out object txn);
+            return new HistoryEntry { FilePath = path as string, TxnType = Kinds.Of(txn as string) };
+        }
         public bool IsReceived() { return ResCode == "PS_SYNC_SUCCESS"; }
 
         /// <summary>Đã tiếp nhận mà chưa có kết quả cuối cùng.</summary>
@@ -352,7 +360,7 @@ namespace SysaRio
         public const string ManifestPath = "/downloads/sysario/latest.json";
 
         /// <summary>Kiểm tra chỉ đọc, không bao giờ tự ghi đè. Hỏng máy chủ hoặc mạng coi như chưa có bản mới.</summary>
-        public static async Task<UpdateInfo> CheckAsync(string baseUrl, HttpMessageHandler handler)
+        public static async Task<UpdateInfo> CheckAsync(string baseUrl, HttpMessageHandler handler = null)
         {
             // Any failure here, such as timeout, DNS or TLS errors, becomes null, the same as
             // having no update information.

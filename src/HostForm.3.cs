@@ -1,10 +1,10 @@
 /*
  * Runs the commands that the hosted web page posts and answers each one with a reply message.
  * OnMessageAsync drops messages from other origins and parses the JSON. It sends "drop" to
- * FileInfosAsync with the attached file paths and every other command through HandleAsync, then
+ * ReadBackAsync with the attached file paths and every other command through HandleAsync, then
  * posts {type: "reply", id, ok, result, error}. The handlers share form state with the rest of the
  * partial class: api, the sending, autoRunning and polling flags, stopRequested, watchItems,
- * notified and settings. An ApiException or ArgumentException message is passed to the page
+ * offeredPaths and settings. An ApiException or ArgumentException message is passed to the page
  * unchanged, while any other exception gets the prefix "Lỗi: ".
  */
 using System;
@@ -53,7 +53,7 @@ namespace SysaRio
                 {
                     // Kéo-thả vào vùng file: đường dẫn lấy từ các CoreWebView2File
                     // đi kèm thông điệp.
-                    result = await FileInfosAsync(e.AdditionalObjects
+                    result = await ReadBackAsync(e.AdditionalObjects
                         .OfType<CoreWebView2File>().Select(f => f.Path).ToList());
                 }
                 else result = await HandleAsync(cmd, args);
@@ -78,7 +78,7 @@ namespace SysaRio
             switch (cmd)
             {
                 case "init":
-                    return await InitAsync();
+                    return await RestoreSessionAsync();
 
                 case "login":
                     await LoginAsync(Str(args, "baseUrl"), Str(args, "username"), Str(args, "password"),
@@ -133,10 +133,10 @@ namespace SysaRio
                     })
                     {
                         // A cancelled dialog gives an empty array, which still goes through
-                        // FileInfosAsync.
+                        // ReadBackAsync.
                         picked = dlg.ShowDialog(this) == DialogResult.OK ? dlg.FileNames : new string[0];
                     }
-                    return await FileInfosAsync(picked);
+                    return await ReadBackAsync(picked);
                 }
 
                 case "send":
@@ -145,9 +145,9 @@ namespace SysaRio
                     // that are not objects are skipped.
                     var preparedFiles = (Get(args, "files") as IEnumerable ?? new object[0])
                         .OfType<Dictionary<string, object>>().Select(HistoryEntry.Prepared).ToList();
-                    // Every path must already be a key in notified. One unknown path rejects the
+                    // Every path must already be in offeredPaths. One unknown path rejects the
                     // whole batch before anything starts.
-                    if (preparedFiles.Any(x => !notified.ContainsKey(x.FilePath)))
+                    if (preparedFiles.Any(x => !offeredPaths.Contains(x.FilePath)))
                         throw new ArgumentException("Có file không được chọn qua công cụ. Chọn lại file rồi gửi.");
                     StartBatch(preparedFiles, false, false);
                     return null;
@@ -155,10 +155,10 @@ namespace SysaRio
                 case "resend":
                     RequireLogin(true);
                     // Ids that match no entry from AccountEntries are ignored. The matching
-                    // entries are sent oldest first by Created, whatever order the ids came in.
+                    // entries are sent oldest first by SentAt, whatever order the ids came in.
                     var ids = new HashSet<string>(Strings(args, "ids"));
                     StartBatch(AccountEntries().Where(x => ids.Contains(x.Id))
-                        .OrderBy(x => x.Created).ToList(), true, false);
+                        .OrderBy(x => x.SentAt).ToList(), true, false);
                     return null;
 
                 case "scanNow":

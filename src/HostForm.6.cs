@@ -134,13 +134,13 @@ namespace SysaRio
                 if (errors.Count == 0)
                 {
                     int held = ledger.Prune(DateTime.UtcNow,
-                            found.Where(f => (f.Status == StatusPending || f.Status == StatusRetry) && f.Matches).Select(f => f.Path).ToList());
+                            found.Where(f => f.Sha256 != null).Select(f => f.Sha256).ToList());
                     if (held > 0) SaveLedger();
                 }
 
-                HashSet<string> present = new HashSet<string>(found.Select(f => f.Path));
-                // Notes for paths missing from this listing are removed, so fileNotes only holds
-                // files that were just found.
+                HashSet<string> present = new HashSet<string>(found.Select(f => f.Path + "|" + f.Sha256));
+                // Notes are keyed by path and hash; those for file versions missing from this
+                // listing are removed, so fileNotes only holds files that were just found.
                 foreach (string k in fileNotes.Keys.Where(k => !present.Contains(k)).ToList()) fileNotes.Remove(k);
 
                 Reclassify();
@@ -148,12 +148,12 @@ namespace SysaRio
                 // before is taken after Reclassify and becomes the baseline for the next pass; on
                 // the first pass scanKeys is null, so every item counts as added. Example:
                 // previous keys {A,B}, current {A,B,C} gives items 1.
-                HashSet<string> before = new HashSet<string>(watchItems.Select(WatchedFile.KeyOf));
+                HashSet<string> before = new HashSet<string>(watchItems.Select(f => AutoRules.ScanKey(f.File)));
                 bool fresh = scanKeys != null;
-                List<WatchItem> added = fresh ? watchItems.Where(f => !scanKeys.Contains(WatchedFile.KeyOf(f))).ToList() : watchItems;
+                List<WatchItem> added = fresh ? watchItems.Where(f => !scanKeys.Contains(AutoRules.ScanKey(f.File))).ToList() : watchItems;
                 lastScan = new Dictionary<string, object> { { "at", Iso(DateTime.UtcNow) }, { "items", added.Count },
-                    { "fresh", fresh }, { "waiting", added.Count(f => f.Status == StatusPending) },
-                    { "skipped", added.Count(f => f.Status == StatusOut) } };
+                    { "fresh", fresh }, { "waiting", added.Count(f => AutoRules.GroupOf(f.State) == "waiting") },
+                    { "skipped", added.Count(f => f.State == AutoRules.Skip) } };
                 scanKeys = before;
                 EmitWatch();
                 return true;

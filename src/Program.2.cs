@@ -58,7 +58,10 @@ namespace SysaRio
             // passed on to HostForm.
             bool tray = Array.Exists(args, a => string.Equals(a, "--tray", StringComparison.OrdinalIgnoreCase));
             // One copy per user: the mutex and the show event both embed the user's SID.
-            string sid = WindowsIdentity.GetCurrent().User.Value;
+            // Mono has no WindowsIdentity.User; the user's name stands in for the SID there.
+            string sid;
+            try { sid = WindowsIdentity.GetCurrent().User.Value; }
+            catch (NotImplementedException) { sid = Environment.UserName; }
             // With initiallyOwned true, owned is true only in the first copy; the using block
             // keeps the mutex until Main returns, which is after the message loop ends.
             using (var mutex = new Mutex(true, @"Global\SysaRio-" + sid, out bool owned))
