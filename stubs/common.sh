@@ -17,3 +17,16 @@ install_missing() {
         DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $missing >&2
     fi
 }
+
+# Lays out run/: SysaRio.exe (its build output keeps only the exe, with its embedded resources),
+# the WebView2 stand-in assemblies, and the user32 and shell32 stand-ins as the .so files that Mono
+# looks for beside the exe.
+build_run() {
+    dotnet build src/SysaRio.csproj -c Release -nologo -v q -clp:ErrorsOnly
+    dotnet build stubs/WebView2/WinForms -c Release -nologo -v q -clp:ErrorsOnly
+    mkdir -p run
+    cp src/bin/Release/net48/SysaRio.exe src/bin/Release/net48/SysaRio.exe.config run/
+    cp stubs/WebView2/WinForms/bin/Release/net48/Microsoft.Web.WebView2.*.dll run/
+    cc -shared -fPIC -O2 -o run/libuser32.so stubs/native/user32.c
+    cc -shared -fPIC -O2 -o run/libshell32.so stubs/native/shell32.c
+}
