@@ -8,6 +8,9 @@ cd "$(dirname "$0")"
 
 install_missing
 build_run >&2
+# The portal stand-in on https://localhost:5443 (PORTAL_PORT), unless one answers there already.
+PORTAL_PORT=${PORTAL_PORT:-5443}
+portal_answers $PORTAL_PORT || run_portal $PORTAL_PORT >&2
 cd run
 if [ -n "${DISPLAY:-}" ]; then
     exec mono SysaRio.exe "$@"

@@ -30,3 +30,40 @@ build_run() {
     cc -shared -fPIC -O2 -o run/libuser32.so stubs/native/user32.c
     cc -shared -fPIC -O2 -o run/libshell32.so stubs/native/shell32.c
 }
+
+CERTS=stubs/Portal/certs
+
+# A PEM certificate for localhost, made once with openssl and added to the system CA store;
+# cert-sync hands it on to Mono, which checks the host name: the portal is https://localhost:PORT.
+trust_portal_cert() {
+    mkdir -p $CERTS
+    if [ ! -f $CERTS/cert.pem ]; then
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+            -addext subjectAltName=DNS:localhost -keyout $CERTS/key.pem -out $CERTS/cert.pem 2>/dev/null
+    fi
+    if ! cmp -s $CERTS/cert.pem /usr/local/share/ca-certificates/sysario-portal.crt; then
+        $SUDO cp $CERTS/cert.pem /usr/local/share/ca-certificates/sysario-portal.crt
+        $SUDO update-ca-certificates >/dev/null 2>&1
+        $SUDO cert-sync /etc/ssl/certs/ca-certificates.crt >/dev/null
+    fi
+}
+
+portal_answers() {
+    curl -sk -o /dev/null --max-time 2 "https://localhost:$1/downloads/sysario/latest.json"
+}
+
+# Starts the portal stand-in on port $1 in the background, its further arguments being its
+# settings (--delay_seconds=2 …), and waits until it answers; PORTAL_PID is its process, its log
+# run/portal-$1.log.
+run_portal() {
+    local port=$1; shift
+    trust_portal_cert
+    dotnet build stubs/Portal -c Release -nologo -v q -clp:ErrorsOnly
+    mkdir -p run
+    nohup dotnet stubs/Portal/bin/Release/net10.0/Portal.dll --port=$port --cert="$PWD/$CERTS/cert.pem" \
+        --key="$PWD/$CERTS/key.pem" "$@" > run/portal-$port.log 2>&1 &
+    PORTAL_PID=$!
+    for _ in $(seq 60); do portal_answers $port && return 0; sleep 0.5; done
+    echo "The portal stand-in did not start: see run/portal-$port.log" >&2
+    return 1
+}
