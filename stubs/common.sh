@@ -63,7 +63,11 @@ run_portal() {
     nohup dotnet stubs/Portal/bin/Release/net10.0/Portal.dll --port=$port --cert="$PWD/$CERTS/cert.pem" \
         --key="$PWD/$CERTS/key.pem" "$@" > run/portal-$port.log 2>&1 &
     PORTAL_PID=$!
-    for _ in $(seq 60); do portal_answers $port && return 0; sleep 0.5; done
+    for _ in $(seq 60); do
+        kill -0 $PORTAL_PID 2>/dev/null || break
+        portal_answers $port && return 0
+        sleep 0.5
+    done
     echo "The portal stand-in did not start: see run/portal-$port.log" >&2
     return 1
 }
