@@ -346,6 +346,18 @@ namespace SysaRio.Tests
                 page.Entry(deleted, e => e["deletedAt"] != null, from: mark);
                 Assert.False(System.IO.File.Exists(deleted));
                 Assert.True(System.IO.File.Exists(Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "Trash", "files", "g2.xml")));
+
+                // A file that cannot be moved stays, with a note on its row that the next scan keeps.
+                page.Ok("saveSettings", new { gkskFolder = w, intervalMinutes = 15, sinceDate = "", afterDone = "move", gkskArchiveFolder = archive });
+                Directory.Delete(archive, true);
+                var kept = Samples.Gksk(w, "g3.xml");
+                page.Ok("drop", null, new[] { kept });
+                mark = page.Mark;
+                page.Ok("send", new { files = new[] { ToSend(kept, Kinds.Gksk) } });
+                page.Event("batchDone", from: mark);
+                page.Ok("scanNow");
+                page.Event("watch", d => List(d["files"]).Any(f => Str(f, "path") == kept
+                    && (Str(f, "note") ?? "").StartsWith("Không chuyển được file vào thư mục lưu trữ")), from: mark);
             }
         }
 

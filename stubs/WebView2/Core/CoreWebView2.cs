@@ -23,7 +23,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2WebResourceContext { All = 0 }
 
-    public enum CoreWebView2PermissionState { Default = 0, Allow = 1, Deny = 2 }
+    public enum CoreWebView2PermissionState { Deny = 2 }
 
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited = 0, RenderProcessExited = 1, RenderProcessUnresponsive = 2 }
 
@@ -93,15 +93,15 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2Settings
     {
         internal CoreWebView2Settings() { }
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
-        public bool IsStatusBarEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
-        public bool AreHostObjectsAllowed { get; set; } = true;
+        public bool AreDevToolsEnabled { get; set; }
+        public bool AreDefaultContextMenusEnabled { get; set; }
+        public bool AreBrowserAcceleratorKeysEnabled { get; set; }
+        public bool IsStatusBarEnabled { get; set; }
+        public bool IsZoomControlEnabled { get; set; }
+        public bool AreHostObjectsAllowed { get; set; }
         public bool IsPasswordAutosaveEnabled { get; set; }
-        public bool IsGeneralAutofillEnabled { get; set; } = true;
-        public bool IsBuiltInErrorPageEnabled { get; set; } = true;
+        public bool IsGeneralAutofillEnabled { get; set; }
+        public bool IsBuiltInErrorPageEnabled { get; set; }
     }
 
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
