@@ -583,7 +583,7 @@ namespace SysaRio
                 string thang = day.Substring(0, 7);
                 DayStats m;
                 if (!months.TryGetValue(thang, out m))
-                    months[thang] = m = new DayStats { Day = thang, Archived = true };
+                    months[thang] = m = new DayStats { Day = thang };
                 return m;
             };
 
@@ -604,7 +604,9 @@ namespace SysaRio
                 // entries.
                 if (liveDays.Contains(rec.Day) || !Match(rec.TxnType, rec.Auto, txnType, auto))
                     continue;
-                Add(bucket(rec.Day), rec);
+                DayStats m = bucket(rec.Day);
+                m.Archived = true;
+                Add(m, rec);
             }
             // Newest month first.
             return months.Values.OrderByDescending(m => m.Day, StringComparer.Ordinal).ToList();

@@ -126,7 +126,7 @@ function renderState(s) {
   $("username").value = s.settings.username || "";
   $("remember").checked = s.settings.remembered;
   $("loginError").textContent = s.loginError || "";
-  if (s.notice) show(s.notice, false);
+  show(s.notice || "", false);
   renderUpdate(s.update);
   renderAuto(s.auto);
   renderSession(s.session);
@@ -241,8 +241,7 @@ function renderWatch(w) {
   const skipBy = Object.keys(c.skipBy).map(k => (REASONS[k] || k || "khác") + " " + c.skipBy[k]).join(", ");
   $("watchCounts").textContent = "Tổng " + c.total + ": đã gửi " + c.sent + ", chờ gửi " + c.waiting +
     " (mới " + c.new + ", chờ thử lại " + c.retry + ", gửi được ngay " + c.eligible + "), cần xử lý " + c.action +
-    ", bỏ qua " + c.skip + (skipBy ? " (" + skipBy + ")" : "") + ". Từ ngày " + w.sinceDate +
-    (w.nextScan ? ", quét tiếp lúc " + time(w.nextScan) : "") + ".";
+    ", bỏ qua " + c.skip + (skipBy ? " (" + skipBy + ")" : "") + ". Từ ngày " + w.sinceDate + ".";
   const folders = $("watchFolders");
   folders.textContent = "";
   w.folders.forEach(f => {
@@ -267,7 +266,8 @@ function renderWatch(w) {
     cell(tr, STATES[f.group] || f.group);
     cell(tr, REASONS[f.reason] || f.reason);
     cell(tr, f.detail);
-    cell(tr, f.note);
+    const entry = ["action", "retry"].includes(f.state) && entries.get(f.entryId);
+    cell(tr, f.note || (entry && entry.resMsg) || "");
     cell(tr, time(f.nextAttempt));
     if (["new", "retry", "action"].includes(f.state) || (f.state === "skip" && f.reason === "old")) {
       button(tr, "Gửi ngay", () => run("sendNow", { path: f.path }));
@@ -385,7 +385,7 @@ $("autoOn").addEventListener("click", async ev => {
 $("scanNow").addEventListener("click", () => run("scanNow"));
 $("sendEligible").addEventListener("click", async () => {
   const r = await run("sendEligible");
-  if (r) $("eligibleCount").textContent = r.count ? "Đã xếp " + r.count + " file để gửi." : "Không có file chờ gửi.";
+  if (r) show(r.count ? "Đã xếp " + r.count + " file để gửi." : "Không có file chờ gửi.", false);
 });
 
 $("saveSettings").addEventListener("click", saveSettings);

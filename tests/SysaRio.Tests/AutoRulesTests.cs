@@ -178,6 +178,9 @@ namespace SysaRio.Tests
             var months = AutoRules.Months(entries, archived, now, null, null);
             Assert.Equal(new[] { "2026-06", "2026-05" }, months.Select(m => m.Day));
             Assert.Equal(new[] { 8, 7 }, months.Select(m => m.Files));
+            // Both months take an archived day; a month of live entries alone is not archived.
+            Assert.All(months, m => Assert.True(m.Archived));
+            Assert.False(AutoRules.Months(entries, new DayTotal[0], now, null, null).Single().Archived);
             Assert.Equal(1, AutoRules.Total(AutoRules.Months(entries, archived, now, Kinds.Gksk, true)).Files);
         }
     }
