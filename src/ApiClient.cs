@@ -226,6 +226,7 @@ namespace SysaRio {
             var r = await c.SendAsync(HttpMethod.Post, "/api/auth/login", body, false);
             var token = r.Str("data", "token");
             if (r.Status != 200 || string.IsNullOrEmpty(token)) {
+                c.http.Dispose();
                 throw new ApiException("Đăng nhập không được: " +
                     (r.Status == 403 ? "Sai tài khoản hoặc mật khẩu, hoặc cơ sở y tế đang bị khóa."
                                      : r.Message()));

@@ -152,8 +152,8 @@ namespace SysaRio
                             gkskProblem = "file quá 1 MB";
                         }
                     }
-                    catch (IOException) { }
-                    catch (UnauthorizedAccessException) { }
+                    catch (IOException e) { gkskProblem = e.Message; }
+                    catch (UnauthorizedAccessException e) { gkskProblem = e.Message; }
                     files.Add(new Dictionary<string, object>
                     {
                         {"path", file},
