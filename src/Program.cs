@@ -1,258 +1,245 @@
 /*
- * Records which file contents have already been sent to a given server and account, and carries
- * the counters, archived day totals and scan results that AutoRules classifies and aggregates.
- * SentLedger is a set of server, account and hash triples that blocks resending identical content,
- * and it drops old rows only once their hash is no longer present. StatsArchive folds history
- * entries into per-day totals keyed by account, server, day, transaction type and auto flag, then
- * trims days before the twelve-month window given by AutoRules.FirstMonth. WatchedFile and
- * WatchItem carry one scan's results into AutoRules.Classify, and WatchCounts holds the per-group
- * totals computed from them.
+ * Starts the uploader once per Windows user and makes sure the WebView2 parts it needs can load
+ * before the main window opens. Main claims a per-user mutex. A second launch sets a named event
+ * that the running copy is handed, then exits. The first copy creates that event, sets DPI
+ * awareness and hooks AssemblyResolve so the two WebView2 managed assemblies come from embedded
+ * resources. Run then extracts the native loader into the per-user data folder, confirms a browser
+ * runtime is present, and only then starts HostForm with the tray flag and the event.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace SysaRio
 {
-    /// <summary>
-    /// One ledger row: the three strings form the identity SentLedger compares, and SentAt is
-    /// compared against a UTC cutoff in Prune.
-    /// </summary>
-    public class SentItem
+    internal static class Program
     {
-        public string BaseUrl { get; set; }
-        public string Account { get; set; }
-        public string Sha256 { get; set; }
-        public DateTime SentAt { get; set; }
-    }
-
-    public class SentLedger
-    {
-        List<SentItem> items = new List<SentItem>();
-        public List<SentItem> Items
-        {
-            get { return items; }
-            // Assigning null yields an empty list, so Has, Add, Remove and Prune never see a null
-            // list.
-            set { items = value ?? new List<SentItem>(); }
-        }
+        /// <summary>
+        /// Used as the caption of every message box the start-up code shows.
+        /// </summary>
+        public const string Title = "KCB QĐ 3176 – Gửi hồ sơ";
+        /// <summary>
+        /// Part of the extraction folder name, so loader bytes for different builds never share a
+        /// folder.
+        /// </summary>
+        public const string WebView2Version = "1.0.4258.31";
 
         /// <summary>
-        /// All three fields compare ordinally ignoring case, and two nulls count as equal, so a row
-        /// with a null hash matches a lookup with a null sha.
+        /// Per-user root for extracted runtime files; it is also shown in the start-up error
+        /// message so the user can find it.
         /// </summary>
-        static bool Same(SentItem i, string baseUrl, string account, string sha)
+        public static readonly string DataDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SysaRio");
+
+        /// <summary>
+        /// Set only after the extracted loader's bytes match the embedded copy; holding this stream
+        /// keeps the file open while the process runs.
+        /// </summary>
+        internal static FileStream LoaderLock;
+
+        [DllImport("user32.dll")]
+        private static extern bool SetProcessDpiAwarenessContext(IntPtr value);
+
+        [DllImport("user32.dll")]
+        private static extern bool SetProcessDPIAware();
+
+        [STAThread]
+        private static void Main(string[] args)
         {
-            return string.Equals(i.BaseUrl, baseUrl, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(i.Account, account, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(i.Sha256, sha, StringComparison.OrdinalIgnoreCase);
-        }
-        public bool Has(string baseUrl, string account, string sha)
-        {
-            return Items.Any(i => Same(i, baseUrl, account, sha));
-        }
-        public void Add(string baseUrl, string account, string sha, DateTime sentAtUtc)
-        {
-            // Repeating Add for the same triple adds nothing and keeps the original SentAt.
-            if (Has(baseUrl, account, sha))
-                return;
-            Items.Add(new SentItem
+            // The tray flag is matched case-insensitively anywhere in the arguments and is only
+            // passed on to HostForm.
+            bool tray = Array.Exists(args, a => string.Equals(a, "--tray", StringComparison.OrdinalIgnoreCase));
+            // One copy per user: the mutex and the show event both embed the user's SID.
+            // Mono has no WindowsIdentity.User; the user's name stands in for the SID there.
+            string sid;
+            try { sid = WindowsIdentity.GetCurrent().User.Value; }
+            catch (NotImplementedException) { sid = Environment.UserName; }
+            // With initiallyOwned true, owned is true only in the first copy; the using block
+            // keeps the mutex until Main returns, which is after the message loop ends.
+            using (var mutex = new Mutex(true, @"Global\SysaRio-" + sid, out bool owned))
             {
-                BaseUrl = baseUrl,
-                Account = account,
-                Sha256 = sha,
-                SentAt = sentAtUtc
-            });
-        }
-        public void Remove(string baseUrl, string account, string sha)
-        {
-            // Removes every matching row, which may be none.
-            Items.RemoveAll(i => Same(i, baseUrl, account, sha));
-        }
-        /// <summary>
-        /// Bỏ bản ghi quá 1 tháng KHÔNG còn hiện diện trong thư mục. Bản ghi đúng
-        /// một tháng được giữ (cutoff strict `&lt;`). File vẫn còn trong thư mục được giữ vô hạn để
-        /// chặn gửi lại.
-        /// </summary>
-        public int Prune(DateTime nowUtc, System.Collections.Generic.ICollection<string> presentShas)
-        {
-            // A null presentShas acts as an empty set, so every row older than the cutoff is
-            // dropped; hash lookup ignores case.
-            var present = new System.Collections.Generic.HashSet<string>(
-                presentShas ?? (System.Collections.Generic.ICollection<string>)new string[0],
-                StringComparer.OrdinalIgnoreCase);
-            // AddMonths clamps to the end of a shorter month, so the cutoff from the 31st falls on
-            // the previous month's last day.
-            DateTime cutoff = nowUtc.AddMonths(-1);
-            // A null Sha256 is looked up as an empty string; the return value is the number of
-            // rows removed.
-            return Items.RemoveAll(i => i.SentAt < cutoff && !present.Contains(i.Sha256 ?? ""));
-        }
-    }
-
-    /// <summary>
-    /// Các chỉ số của một ngày (hoặc một tháng) để báo cáo.
-    /// </summary>
-    public class DayStats
-    {
-        /// <summary>
-        /// Holds a yyyy-MM-dd day or a yyyy-MM month, as filled in by AutoRules.Stats and Months.
-        /// </summary>
-        public string Day;
-        /// <summary>
-        /// AutoRules.Count puts each entry into exactly one of Ok, Rejected, Pending or Failed, so
-        /// those four always sum to Files.
-        /// </summary>
-        public int Files, Ok, Rejected, Pending, Failed;
-        /// <summary>
-        /// These add up per-entry record figures rather than counting files.
-        /// </summary>
-        public int Hoso, Accepted, NotSaved;
-        /// <summary>
-        /// Set on rows built from archived DayTotal records.
-        /// </summary>
-        public bool Archived;
-    }
-
-    /// <summary>
-    /// Tổng ngày của một nguồn khi bản ghi gửi đã bị dọn khỏi sổ lịch sử.
-    /// Trường CÙNG TÊN với DayStats.
-    /// </summary>
-    public class DayTotal
-    {
-        public string Account { get; set; }
-        public string BaseUrl { get; set; }
-        public string Day { get; set; }
-        public string TxnType { get; set; }
-        public bool Auto { get; set; }
-        public int Files { get; set; }
-        public int Ok { get; set; }
-        public int Rejected { get; set; }
-        public int Pending { get; set; }
-        public int Failed { get; set; }
-        public int Hoso { get; set; }
-        public int Accepted { get; set; }
-        public int NotSaved { get; set; }
-
-        /// <summary>
-        /// Identity used to replace totals; with account A, server U, day D, type T and auto true
-        /// it yields A|U|D|T|True, and null parts become empty text.
-        /// </summary>
-        public string Key()
-        {
-            return Account + "|" + BaseUrl + "|" + Day + "|"
-                + TxnType + "|" + Auto;
-        }
-    }
-
-    /// <summary>
-    /// Mọi ngày có bản ghi gửi bị dọn khỏi sổ lịch sử được gộp về đây; giữ từ đầu
-    /// tháng mười một tháng trước tới nay.
-    /// </summary>
-    public class StatsArchive
-    {
-        /// <summary>
-        /// Created on first read, so Days never returns null even after null is assigned.
-        /// </summary>
-        List<DayTotal> days;
-        public List<DayTotal> Days
-        {
-            get { return days ?? (days = new List<DayTotal>()); }
-            set { days = value; }
-        }
-
-        /// <summary>
-        /// Lấy tổng ngày từ các bản ghi, thay tổng cũ của cùng khóa, rồi cắt phần cũ hơn 12 tháng.
-        /// </summary>
-        public bool Archive(System.Collections.Generic.IEnumerable<HistoryEntry> entries, DateTime nowUtc)
-        {
-            var fresh = new System.Collections.Generic.Dictionary<string, DayTotal>();
-            foreach (HistoryEntry e in entries)
-            {
-                var tiny = new DayTotal
+                string showName = @"Global\SysaRio-Show-" + sid;
+                EventWaitHandle show2 = null;
+                if (!owned)
                 {
-                    Account = e.Account,
-                    BaseUrl = e.BaseUrl,
-                    Day = AutoRules.DayOf(e.SentAt),
-                    TxnType = e.TxnType,
-                    Auto = e.Auto
-                };
-                DayTotal acc;
-                // The first entry seen for a key becomes that key's accumulator.
-                if (!fresh.TryGetValue(tiny.Key(), out acc))
-                    fresh[tiny.Key()] = acc = tiny;
-                // Counting through a throwaway DayStats reuses AutoRules.Count, so archived totals
-                // are classified exactly as live entries are.
-                var c = new DayStats();
-                AutoRules.Count(c, e);
-                acc.Files += c.Files;
-                acc.Ok += c.Ok;
-                acc.Rejected += c.Rejected;
-                acc.Pending += c.Pending;
-                acc.Failed += c.Failed;
-                acc.Hoso += c.Hoso;
-                acc.Accepted += c.Accepted;
-                acc.NotSaved += c.NotSaved;
+                    // Tell the running copy to raise itself.
+                    bool signalled = false;
+                    EventWaitHandle show = null;
+                    try
+                    {
+                        // Opening fails when the first copy could not create the event; both
+                        // caught exceptions just leave signalled false.
+                        if (EventWaitHandle.TryOpenExisting(showName, out show))
+                        {
+                            show.Set();
+                            signalled = true;
+                        }
+                    }
+                    catch (UnauthorizedAccessException) { }
+                    catch (WaitHandleCannotBeOpenedException) { }
+                    finally
+                    {
+                        show?.Dispose();
+                    }
+                    // Silence is indistinguishable from a hang when the running copy cannot be signalled.
+                    if (!signalled)
+                        MessageBox.Show("Công cụ đang mở ở một cửa sổ khác.", Title);
+                    // A second copy always exits here, whether or not the signal got through.
+                    return;
+                }
+                try
+                {
+                    // AutoReset means each Set wakes a single wait, so each extra launch produces
+                    // one raise request; if creation throws, show2 stays null and HostForm
+                    // receives null.
+                    show2 = new EventWaitHandle(false, EventResetMode.AutoReset, showName, out bool created);
+                }
+                catch (UnauthorizedAccessException) { }
+                catch (WaitHandleCannotBeOpenedException) { }
+
+                // Per-monitor V2 awareness; older Windows falls back to system DPI awareness.
+                try
+                {
+                    // The call returns false, or the entry point is missing, on systems without
+                    // this API; either way the older system-wide call is used.
+                    if (!SetProcessDpiAwarenessContext(new IntPtr(-4)))
+                        SetProcessDPIAware();
+                }
+                catch (EntryPointNotFoundException)
+                {
+                    SetProcessDPIAware();
+                }
+                // Must be registered before Run is compiled, because Run refers to WebView2 types
+                // that can only be found through this handler.
+                AppDomain.CurrentDomain.AssemblyResolve += LoadEmbeddedAssembly;
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                // Unhandled exceptions on the UI thread are shown as an error box instead of
+                // ending the process.
+                Application.ThreadException += (s, e) =>
+                    MessageBox.Show("Lỗi: " + e.Exception.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+
+                Run(tray, show2);
             }
-            // Stored totals with a key in this batch are replaced, not added to, so one call must
-            // carry every entry for that key or the earlier figure is overwritten.
-            Days.RemoveAll(x => fresh.ContainsKey(x.Key()));
-            Days.AddRange(fresh.Values);
-            string first = AutoRules.FirstMonth(nowUtc);
-            // yyyy-MM-dd strings compare ordinally in date order; a null Day becomes empty, sorts
-            // first and is removed.
-            int pruned = Days.RemoveAll(x => string.CompareOrdinal(x.Day ?? "", first) < 0);
-            // True when any total was added or replaced or any old day was removed.
-            return fresh.Count > 0 || pruned > 0;
         }
-    }
 
-    /// <summary>Tổng số và phân theo nhóm trên «Thư mục tự động».</summary>
-    public class WatchCounts
-    {
-        /// <summary>
-        /// Sent, Waiting, Action and Skip partition Total; New and Retry are subsets of Waiting.
-        /// </summary>
-        public int Total, Sent, Waiting, Action, Skip, New, Retry, Eligible;
-        /// <summary>
-        /// Maps a skip reason code, or an empty string for none, to its count.
-        /// </summary>
-        public System.Collections.Generic.Dictionary<string, int> SkipBy;
-    }
+        // Kept out of Main so the WebView2 assemblies are resolved only after AssemblyResolve is registered.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Run(bool tray, EventWaitHandle showSignal)
+        {
+            try
+            {
+                // The loader folder must be set before any other WebView2 call; the version query
+                // then forces the runtime lookup, so a missing runtime is caught here rather than
+                // inside HostForm.
+                CoreWebView2Environment.SetLoaderDllFolderPath(ExtractLoader());
+                CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
+            }
+            catch (WebView2RuntimeNotFoundException)
+            {
+                // OK opens Microsoft's download page; the tool returns without a window in both
+                // cases, so the user must start it again after installing.
+                if (MessageBox.Show(
+                        "Máy chưa có Microsoft Edge WebView2 Runtime, thành phần Windows mà công cụ" +
+                        " cần để hiện giao diện.\n\nBấm OK để mở trang tải của Microsoft (cài theo" +
+                        " tài khoản, không cần quyền quản trị), cài xong thì mở lại công cụ.",
+                        Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Information)
+                    == DialogResult.OK)
+                    System.Diagnostics.Process.Start("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
+                return;
+            }
+            catch (Exception ex)
+            {
+                // Covers failures such as ExtractLoader's IOException; showing DataDir points at
+                // the folder being written.
+                MessageBox.Show(
+                    "Không khởi động được công cụ: " + ex.Message + "\n\nThư mục dữ liệu: " + DataDir,
+                    Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
 
-    public class WatchItem
-    {
-        public WatchedFile File;
-        /// <summary>
-        /// Newest history entry for the file's hash, or for an old file its last received entry;
-        /// null when there is none.
-        /// </summary>
-        public HistoryEntry Latest;
-        /// <summary>new | writing | sending | sent | retry | action | skip</summary>
-        public string State;
-    }
+            Application.Run(new HostForm(tray, showSignal));
+        }
 
-    public class WatchedFile
-    {
-        public string Path;
-        public string TxnType;
-        public string Sha256;
+        private static Assembly LoadEmbeddedAssembly(object sender, ResolveEventArgs args)
+        {
+            var name = new AssemblyName(args.Name).Name;
+            // Returning null for any other name leaves normal assembly probing in charge.
+            if (name != "Microsoft.Web.WebView2.Core" && name != "Microsoft.Web.WebView2.WinForms")
+                return null;
+            return Assembly.Load(ReadResource(name + ".dll"));
+        }
+
+        private static string ExtractLoader()
+        {
+            // An ARM64 machine gets the arm64 loader; otherwise process bitness picks x64 or x86.
+            string arch = string.Equals(
+                Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE"), "ARM64",
+                StringComparison.OrdinalIgnoreCase)
+                ? "arm64" : (Environment.Is64BitProcess ? "x64" : "x86");
+            // For example, an x64 process uses runtime\1.0.4258.31-x64 under DataDir.
+            string dir = Path.Combine(DataDir, "runtime", WebView2Version + "-" + arch);
+            string path = Path.Combine(dir, "WebView2Loader.dll");
+            byte[] embedded = ReadResource("WebView2Loader." + arch + ".dll");
+            // Held open with FileShare.Read for the process lifetime so no writer can replace it.
+            // An existing file is used only if its bytes match the embedded copy.
+            for (int attempt = 0; attempt < 2; attempt++)
+            {
+                // The first pass checks an existing file and rewrites it if it is absent or
+                // different; the second pass re-verifies the freshly moved file, and a second
+                // mismatch reaches the throw.
+                if (File.Exists(path))
+                {
+                    // FileShare.Read lets others read the file but not write or delete it while
+                    // the stream is open.
+                    var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    var cur = new byte[fs.Length];
+                    for (int off = 0; off < cur.Length;)
+                        off += fs.Read(cur, off, cur.Length - off);
+                    if (Enumerable.SequenceEqual(cur, embedded))
+                    {
+                        LoaderLock = fs;
+                        return dir;
+                    }
+                    // A mismatched file is closed first, or the delete below would fail on the
+                    // open handle.
+                    fs.Dispose();
+                }
+                Directory.CreateDirectory(dir);
+                // Writing to .tmp and then moving means the loader path never holds a half-written
+                // file.
+                File.WriteAllBytes(path + ".tmp", embedded);
+                if (File.Exists(path))
+                    File.Delete(path);
+                File.Move(path + ".tmp", path);
+            }
+            throw new IOException("Không ghi được WebView2Loader.dll vào " + dir);
+        }
+
         /// <summary>
-        /// Skip holds a state code that Classify compares with Writing, while Reason holds a skip
-        /// reason code.
+        /// Returns null when no resource has that name; otherwise the whole resource is copied into
+        /// memory.
         /// </summary>
-        public string Skip;
-        public string Reason;
-        public string Detail;
-        public bool IsFolder;
-        public int XmlCount;
-        public long Size;
-        public DateTime LastWriteUtc;
-        /// <summary>
-        /// CapRows orders rows by this value, newest first.
-        /// </summary>
-        public DateTime InFolderUtc;
-        public int[] Cards;
+        public static byte[] ReadResource(string name)
+        {
+            using (var s = typeof(Program).Assembly.GetManifestResourceStream(name))
+            {
+                if (s == null)
+                    return null;
+                using (var ms = new MemoryStream())
+                {
+                    s.CopyTo(ms);
+                    return ms.ToArray();
+                }
+            }
+        }
     }
 }
