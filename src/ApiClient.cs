@@ -418,7 +418,7 @@ namespace SysaRio {
             if (SessionExpired) { e.ResMsg = SessionExpiredMessage; return; }
             // --- đọc file XML và băm trên luồng phụ ---
             var path = e.FilePath; string error = null, sender = null, sha = null, data = null;
-            bool gksk = e.TxnType == "sync_gksk_lai_xe";
+            bool gksk = e.TxnType == Kinds.Gksk;
             // The file is read, hashed and Base64-encoded off the calling thread, and the results
             // come back through the captured locals. A non-null error means every later step is
             // skipped.
@@ -428,7 +428,7 @@ namespace SysaRio {
                     long bytes = new FileInfo(path).Length;
                     // Driver certificates have their own limit of 1,048,576 bytes, checked before
                     // the general size limit and before the file is read.
-                    if (gksk && bytes > 1048576) {
+                    if (gksk && bytes > Envelope.GkskMaxBytes) {
                         error = "File quá 1 MB: mỗi file là một giấy KSK lái xe, tối đa 1 MB. " +
                             "Chọn đúng file XML giấy đã ký.";
                         return;
@@ -560,7 +560,7 @@ namespace SysaRio {
             // a data field that is not an object. MsgId must be set, because Uri.EscapeDataString
             // throws on null.
             if (SessionExpired) throw new SessionExpiredException();
-            bool gksk = e.TxnType == "sync_gksk_lai_xe";
+            bool gksk = e.TxnType == Kinds.Gksk;
             var r = await AuthorizedAsync(HttpMethod.Get,
                 (gksk ? "/api/platform/gksk-lai-xe/status" : "/api/platform/kcb-3176/status")
                 + "?msg_id=" + Uri.EscapeDataString(e.MsgId), null);

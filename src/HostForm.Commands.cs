@@ -165,7 +165,7 @@ namespace SysaRio
                     // The command fails when EndExpiredSession reports true or when nobody is
                     // logged in.
                     if (EndExpiredSession() || api == null)
-                        throw new ApiException("Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.");
+                        throw new ApiException(ApiClient.SessionExpiredMessage);
                     // ScanAsync is not awaited, so the reply goes back before the scan finishes.
                     ScanAsync(true);
                     return null;
@@ -184,10 +184,10 @@ namespace SysaRio
                     if (item == null)
                         throw new ArgumentException("File không còn trong thư mục theo dõi. Bấm Quét ngay rồi thử lại.");
                     // File Cũ chưa bấm gửi vẫn gửi được ngay.
-                    var itemOld = item.State == "skip" && item.File.Reason == "old";
+                    var itemOld = item.State == AutoRules.Skip && item.File.Reason == AutoRules.ReasonOld;
                     // Only the states new, retry and action can be sent now, plus skip when the
                     // reason is old. For example, skip with any other reason is refused.
-                    if (item.State != "new" && item.State != "retry" && item.State != "action" && !itemOld)
+                    if (item.State != AutoRules.New && item.State != AutoRules.Retry && item.State != AutoRules.Action && !itemOld)
                         throw new ArgumentException("File này chưa gửi được ngay lúc này.");
                     var prepared = item.Latest;
                     // An existing history entry gets its FilePath set to the watched file's path
@@ -265,7 +265,7 @@ namespace SysaRio
 
                 case "check":
                     if (EndExpiredSession() || api == null)
-                        throw new ApiException("Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.");
+                        throw new ApiException(ApiClient.SessionExpiredMessage);
                     var checkIds = new HashSet<string>(Strings(args, "ids"));
                     // Chờ lượt quét trước còn chạy rồi mới xếp lượt, để bấm Tải lại
                     // ngay sau khi gửi vẫn thấy file mới làm xong.

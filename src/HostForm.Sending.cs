@@ -68,7 +68,7 @@ internal partial class HostForm : Form
                 // a successful login, and that login records both. Treat stray
                 // state as expired so it gets cleared and persisted below.
                 settings.ClearSession();
-                loginError = "Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.";
+                loginError = ApiClient.SessionExpiredMessage;
                 // The error string returned by TrySave is ignored here, so a failed save leaves
                 // the cleared session only in memory.
                 TrySave(settingsStore, settings);
@@ -203,7 +203,7 @@ internal partial class HostForm : Form
             }
             if (readOk == false)
             {
-                throw new ApiException("Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.");
+                throw new ApiException(ApiClient.SessionExpiredMessage);
             }
             // Checked again because the session can end during the folder read.
             RequireLogin(true);
@@ -341,7 +341,7 @@ internal partial class HostForm : Form
                     currentPath = null;
                     // An automatic batch stops on the session-expired result, found by exact
                     // message match, without recording the attempt or saving the entry.
-                    if (auto && entry.MsgId == null && entry.ResMsg == "Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.")
+                    if (auto && entry.MsgId == null && entry.ResMsg == ApiClient.SessionExpiredMessage)
                     {
                         break;
                     }

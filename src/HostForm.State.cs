@@ -170,7 +170,7 @@ internal partial class HostForm : Form
         if (on)
         {
             if (EndExpiredSession() || api == null)
-                throw new ApiException("Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.");
+                throw new ApiException(ApiClient.SessionExpiredMessage);
             if (string.IsNullOrEmpty(settings.BhytFolder) && string.IsNullOrEmpty(settings.DichVuFolder) && string.IsNullOrEmpty(settings.GkskFolder))
                 throw new ArgumentException("Chọn thư mục theo dõi trong Cài đặt trước khi bật tự gửi.");
             // The account and base URL are stored with the flag, so auto-send is tied to the
@@ -179,7 +179,7 @@ internal partial class HostForm : Form
             settings.AutoSendAccount = api.Username;
             settings.AutoSendBaseUrl = api.BaseUrl;
             if (string.IsNullOrEmpty(settings.SinceDate))
-                settings.SinceDate = "2026-01-01";
+                settings.SinceDate = AutoRules.DefaultSinceDate;
             pauseReason = null;
         }
         else
@@ -205,7 +205,7 @@ internal partial class HostForm : Form
             { "dichVuFolder", settings.DichVuFolder },
             { "gkskFolder", settings.GkskFolder },
             { "intervalMinutes", settings.Interval },
-            { "sinceDate", settings.SinceDate ?? "2026-01-01" },
+            { "sinceDate", settings.SinceDate ?? AutoRules.DefaultSinceDate },
             { "afterDone", settings.MoveAfterDone ? "move" : settings.DeleteAfterDone ? "delete" : "keep" },
             { "bhytArchiveFolder", settings.BhytArchiveFolder },
             { "dichVuArchiveFolder", settings.DichVuArchiveFolder },
@@ -297,7 +297,7 @@ internal partial class HostForm : Form
         // Only a change from off to on needs a live session. Saving with auto-send already on
         // passes this check even when logged out.
         if (turningOn && (EndExpiredSession() || api == null))
-            throw new ApiException("Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.");
+            throw new ApiException(ApiClient.SessionExpiredMessage);
         bool was = Get(args, "runAtStartup") as bool? == true;
         // The startup registration is changed only when it differs from the current state, and it
         // happens after all validation has passed.
@@ -317,7 +317,7 @@ internal partial class HostForm : Form
         // start date, the same one SettingsDto and WatchDto report.
         settings.SinceDate = since.Length == 0 ? null : since;
         if (auto && settings.SinceDate == null)
-            settings.SinceDate = "2026-01-01";
+            settings.SinceDate = AutoRules.DefaultSinceDate;
         // Account and base URL are recorded only when auto-send is being switched on, so saving
         // other settings keeps the account that enabled it.
         if (turningOn)
@@ -459,12 +459,12 @@ internal partial class HostForm : Form
                 { "state", i.State },
                 { "group", AutoRules.GroupOf(i.State) },
                 { "note", note },
-                { "reason", i.State == "skip" ? i.File.Reason : null },
+                { "reason", i.State == AutoRules.Skip ? i.File.Reason : null },
                 { "detail", i.File.Detail },
                 { "isFolder", i.File.IsFolder },
                 { "xmlCount", i.File.XmlCount },
                 { "size", i.File.Size },
-                { "nextAttempt", i.State == "retry" && i.Latest.NextAttemptUtc.HasValue ? Iso(i.Latest.NextAttemptUtc.Value) : null },
+                { "nextAttempt", i.State == AutoRules.Retry && i.Latest.NextAttemptUtc.HasValue ? Iso(i.Latest.NextAttemptUtc.Value) : null },
                 { "entryId", i.Latest == null ? null : i.Latest.Id },
                 { "cards", i.File.Cards == null ? null : (object)i.File.Cards[1] },
                 { "hoso", i.File.Cards == null ? null : (object)i.File.Cards[0] }
@@ -477,14 +477,14 @@ internal partial class HostForm : Form
         var shown = new Dictionary<string, object>();
         foreach (var kv in counts.SkipBy)
         {
-            int n = rows.Count(i => i.State == "skip" && i.File.Reason == kv.Key);
+            int n = rows.Count(i => i.State == AutoRules.Skip && i.File.Reason == kv.Key);
             // A reason is listed only when the capped rows show fewer than the full count. With
             // 1500 sent files and 800 of them among the 1000 shown rows, shown["sent"] becomes
             // 800.
             if (n < kv.Value)
                 shown[kv.Key] = n;
         }
-        int sentShown = rows.Count(i => i.State == "sent");
+        int sentShown = rows.Count(i => i.State == AutoRules.Sent);
         if (sentShown < counts.Sent)
             shown["sent"] = sentShown;
         var skipBy = new Dictionary<string, object>();
@@ -527,7 +527,7 @@ internal partial class HostForm : Form
             { "shown", shown },
             { "lastScan", lastScan },
             { "autoProgress", AutoProgressDto() },
-            { "sinceDate", settings.SinceDate ?? "2026-01-01" }
+            { "sinceDate", settings.SinceDate ?? AutoRules.DefaultSinceDate }
         };
     }
 

@@ -249,14 +249,14 @@ namespace SysaRio
                 if (!trayHintShown)
                 {
                     trayHintShown = true;
-                    tray.ShowBalloonTip(8000, "KCB QĐ 3176 – Gửi hồ sơ", "Công cụ vẫn chạy để tự gửi. Tắt hẳn: chuột phải biểu tượng → Thoát", ToolTipIcon.Info);
+                    tray.ShowBalloonTip(8000, Program.Title, "Công cụ vẫn chạy để tự gửi. Tắt hẳn: chuột phải biểu tượng → Thoát", ToolTipIcon.Info);
                 }
                 return;
             }
             // Closing in the middle of a send stops at the current file; ask first.
             if (sending && a.CloseReason == CloseReason.UserClosing &&
                 MessageBox.Show("Đang gửi file. Đóng bây giờ sẽ dừng ở file đang gửi; bấm Gửi lại sau để gửi tiếp. Vẫn đóng?",
-                    "KCB QĐ 3176 – Gửi hồ sơ", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+                    Program.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 a.Cancel = true;
                 // Resetting exiting means the next user close goes back through the tray check
@@ -338,7 +338,7 @@ namespace SysaRio
                     if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited)
                     {
                         MessageBox.Show("Phần hiển thị giao diện bị tắt đột ngột. Mở lại công cụ để tiếp tục; lịch sử đã lưu không mất.",
-                            "KCB QĐ 3176 – Gửi hồ sơ", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            Program.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         ExitApp();
                         return;
                     }
@@ -358,7 +358,7 @@ namespace SysaRio
             {
                 // Any setup failure is shown to the user and ends the app, since there is no
                 // interface without the view.
-                MessageBox.Show("Không mở được giao diện: " + ex.Message, "KCB QĐ 3176 – Gửi hồ sơ", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Không mở được giao diện: " + ex.Message, Program.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 ExitApp();
             }
         }

@@ -60,7 +60,7 @@ namespace SysaRio
             }
             // This transaction type changes the size limit, skips card counting, uses a different
             // validity check and gets its own cache key suffix.
-            bool gksk = txnType == "sync_gksk_lai_xe";
+            bool gksk = txnType == Kinds.Gksk;
             var files = new List<WatchedFile>();
             var seen = new HashSet<string>();
             foreach (var fsi in entries)
@@ -95,7 +95,7 @@ namespace SysaRio
                 files.Add(f);
                 if (isDir)
                 {
-                    f.Reason = "subfolder";
+                    f.Reason = AutoRules.ReasonSubfolder;
                     // Only XML files directly inside the subfolder are counted; -1 flags a
                     // subfolder that could not be listed.
                     try { f.XmlCount = Directory.EnumerateFiles(path).Count(AutoRules.IsXml); }
@@ -106,11 +106,11 @@ namespace SysaRio
                 }
                 // The first failing test decides the outcome, so a 2 MB file of the gksk type is
                 // reported as badgksk, not toolarge.
-                if (!AutoRules.IsXml(path)) { f.Reason = "notxml"; continue; }
-                if (inFolder < sinceLocalDate) { f.Reason = "old"; continue; }
-                if (AutoRules.IsWriting(inFolder, nowLocal)) { f.Skip = "writing"; continue; }
-                if (gksk && size > 1048576L) { f.Reason = "badgksk"; f.Detail = "file quá 1 MB"; continue; }
-                if (Envelope.TooLarge(size)) { f.Reason = "toolarge"; continue; }
+                if (!AutoRules.IsXml(path)) { f.Reason = AutoRules.ReasonNotXml; continue; }
+                if (inFolder < sinceLocalDate) { f.Reason = AutoRules.ReasonOld; continue; }
+                if (AutoRules.IsWriting(inFolder, nowLocal)) { f.Skip = AutoRules.Writing; continue; }
+                if (gksk && size > Envelope.GkskMaxBytes) { f.Reason = AutoRules.ReasonBadGksk; f.Detail = "file quá 1 MB"; continue; }
+                if (Envelope.TooLarge(size)) { f.Reason = AutoRules.ReasonTooLarge; continue; }
                 // For example, C:\In\a.xml of 2048 bytes gives "C:\In\a.xml|2048|<ticks>|g" for
                 // gksk; an edit that changes size or write time makes a new key.
                 var key = path + "|" + size + "|" + f.LastWriteUtc.Ticks + (gksk ? "|g" : "");
@@ -144,9 +144,9 @@ namespace SysaRio
                     catch (IOException)
                     {
                         // still being written; next scan picks it up once the size settles
-                        f.Skip = "writing"; continue;
+                        f.Skip = AutoRules.Writing; continue;
                     }
-                    catch (UnauthorizedAccessException) { f.Skip = "writing"; continue; }
+                    catch (UnauthorizedAccessException) { f.Skip = AutoRules.Writing; continue; }
                     // Incremented only after a read succeeds; failed reads are not cached and are
                     // retried next scan.
                     ReadCount++;
@@ -178,7 +178,7 @@ namespace SysaRio
                 f.Cards = h.Cards;
                 // A cached bad verdict is applied again on every scan while the file stays
                 // unchanged.
-                if (h.BadXml) { f.Reason = gksk ? "badgksk" : "badxml"; f.Detail = h.Detail; }
+                if (h.BadXml) { f.Reason = gksk ? AutoRules.ReasonBadGksk : AutoRules.ReasonBadXml; f.Detail = h.Detail; }
             }
             // Keys embed size and mtime, so every edit strands the old entry and a full scan accumulates one
             // per version. Scoped to this folder: a shared dictionary would let a live scan purge another target's.

@@ -9,7 +9,7 @@ namespace SysaRio
     public class SessionExpiredException : ApiException
     {
         public SessionExpiredException()
-            : base("Phiên đăng nhập đã hết hạn. Đăng nhập lại để gửi tiếp.")
+            : base(ApiClient.SessionExpiredMessage)
         {
         }
     }
