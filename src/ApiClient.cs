@@ -335,8 +335,8 @@ namespace SysaRio {
         {
             // One cancellation source bounds both the wait for the gate and the logout request, so
             // a server that holds the upload slot cannot stall logout beyond LogoutTimeout.
-            using (var q = new System.Threading.CancellationTokenSource(LogoutTimeout)) {
-            try { await gate.WaitAsync(q.Token); }
+            using (var timeout = new System.Threading.CancellationTokenSource(LogoutTimeout)) {
+            try { await gate.WaitAsync(timeout.Token); }
             catch (OperationCanceledException) { EndSession(); return; }
             try {
                 // The logout request goes out only while a token remains, and its result is
@@ -344,7 +344,7 @@ namespace SysaRio {
                 // or is cancelled.
                 if (token != null) {
                     await SendAsync(HttpMethod.Post, "/api/auth/logout",
-                        refreshToken == null ? null : RefreshBody(), true, q.Token);
+                        refreshToken == null ? null : RefreshBody(), true, timeout.Token);
                 }
             } finally { EndSession(); gate.Release(); }
             }
@@ -473,8 +473,8 @@ namespace SysaRio {
             if (e.MsgId == null) e.MsgId = Envelope.NewMsgId(sender, DateTime.UtcNow);
             e.ResMsg = "Đang gửi…";
             if (Sending != null) {
-                var gate = await Sending(e);
-                if (gate != null) { e.ResMsg = gate; return; }
+                var refusal = await Sending(e);
+                if (refusal != null) { e.ResMsg = refusal; return; }
             }
             // --- gửi, chờ rồi thử lại khi bị giới hạn lượt gửi (HTTP 429) ---
             Reply reply = null; int rateLimitRetries = 0;

@@ -549,12 +549,12 @@ namespace SysaRio
                 Count(d, e);
             }
 
-            string ngayGiao = DayOf(from);
+            string firstDay = DayOf(from);
             foreach (DayTotal rec in archived)
             {
                 // A null Day is skipped; ordinal comparison of yyyy-MM-dd strings works as a date
                 // comparison.
-                if (rec.Day == null || string.CompareOrdinal(rec.Day, ngayGiao) < 0)
+                if (rec.Day == null || string.CompareOrdinal(rec.Day, firstDay) < 0)
                     continue;
                 if (liveDays.Contains(rec.Day) || !Match(rec.TxnType, rec.Auto, txnType, auto))
                     continue;
@@ -573,17 +573,17 @@ namespace SysaRio
         {
             // Months take their window from FirstMonth, unlike Stats, which uses a rolling 30
             // days.
-            string ngayGiao = FirstMonth(nowUtc);
+            string firstDay = FirstMonth(nowUtc);
             var months = new System.Collections.Generic.Dictionary<string, DayStats>();
             var liveDays = new System.Collections.Generic.HashSet<string>();
 
             Func<string, DayStats> bucket = day =>
             {
                 // The first seven characters, yyyy-MM, name the month bucket.
-                string thang = day.Substring(0, 7);
+                string month = day.Substring(0, 7);
                 DayStats m;
-                if (!months.TryGetValue(thang, out m))
-                    months[thang] = m = new DayStats { Day = thang };
+                if (!months.TryGetValue(month, out m))
+                    months[month] = m = new DayStats { Day = month };
                 return m;
             };
 
@@ -591,14 +591,14 @@ namespace SysaRio
             {
                 string day = DayOf(e.SentAt);
                 liveDays.Add(day);
-                if (string.CompareOrdinal(day, ngayGiao) < 0 || !Match(e.TxnType, e.Auto, txnType, auto))
+                if (string.CompareOrdinal(day, firstDay) < 0 || !Match(e.TxnType, e.Auto, txnType, auto))
                     continue;
                 Count(bucket(day), e);
             }
             foreach (DayTotal rec in archived)
             {
                 // Shorter day strings are skipped so Substring in bucket cannot fail.
-                if (rec.Day == null || rec.Day.Length < 7 || string.CompareOrdinal(rec.Day, ngayGiao) < 0)
+                if (rec.Day == null || rec.Day.Length < 7 || string.CompareOrdinal(rec.Day, firstDay) < 0)
                     continue;
                 // As in Stats, a day that still has live entries is taken only from the live
                 // entries.

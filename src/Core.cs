@@ -509,9 +509,9 @@ namespace SysaRio
         public static int[] CountBhytCards(byte[] xml)
         {
             var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            // hoso counts every HOSO element, mange those whose XML1 part has a non-empty
+            // hoso counts every HOSO element, withCard those whose XML1 part has a non-empty
             // MA_THE_BHYT.
-            int hoso = 0, mange = 0;
+            int hoso = 0, withCard = 0;
             try
             {
                 using (var r = XmlReader.Create(new MemoryStream(xml), settings))
@@ -525,40 +525,40 @@ namespace SysaRio
                         string loai = null;
                         // ReadSubtree keeps the inner loop inside one HOSO; disposing it leaves
                         // the outer reader at that HOSO's end, so the next search starts after it.
-                        using (var file = r.ReadSubtree())
+                        using (var hosoReader = r.ReadSubtree())
                         {
                             // The first Read puts the subtree reader on the HOSO element itself.
-                            file.Read();
-                            while (!file.EOF)
+                            hosoReader.Read();
+                            while (!hosoReader.EOF)
                             {
                                 // A new FILEHOSO resets the type, so a NOIDUNGFILE is tied only to
                                 // a LOAIHOSO read earlier in its own FILEHOSO.
-                                if (file.NodeType == XmlNodeType.Element && file.LocalName == "FILEHOSO") loai = null;
-                                else if (file.NodeType == XmlNodeType.Element && file.LocalName == "LOAIHOSO")
+                                if (hosoReader.NodeType == XmlNodeType.Element && hosoReader.LocalName == "FILEHOSO") loai = null;
+                                else if (hosoReader.NodeType == XmlNodeType.Element && hosoReader.LocalName == "LOAIHOSO")
                                 {
                                     // ReadElementContentAsString already moves past the element,
                                     // so continue skips the Read that would jump over the next
                                     // node.
-                                    loai = file.ReadElementContentAsString().Trim();
+                                    loai = hosoReader.ReadElementContentAsString().Trim();
                                     continue;
                                 }
-                                else if (file.NodeType == XmlNodeType.Element && file.LocalName == "NOIDUNGFILE")
+                                else if (hosoReader.NodeType == XmlNodeType.Element && hosoReader.LocalName == "NOIDUNGFILE")
                                 {
                                     // Base64 là nội dung XML1 thật.
-                                    var inner = file.ReadElementContentAsString();
+                                    var inner = hosoReader.ReadElementContentAsString();
                                     // Only XML1 parts are decoded. Example: a HOSO whose XML1 has
-                                    // an empty card number counts toward hoso but not mange.
+                                    // an empty card number counts toward hoso but not withCard.
                                     if (loai == "XML1" && HasCard(inner, settings)) hasCard = true;
                                     continue;
                                 }
-                                file.Read();
+                                hosoReader.Read();
                             }
                         }
-                        if (hasCard) mange++;
+                        if (hasCard) withCard++;
                     }
                     // Example: three HOSO, two with a card in XML1, gives {3, 2}; a GIAMDINHHS
                     // root without HOSO gives {0, 0}.
-                    return new[] { hoso, mange };
+                    return new[] { hoso, withCard };
                 }
             }
             catch (XmlException) { return null; }

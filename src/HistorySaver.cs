@@ -143,11 +143,10 @@ namespace SysaRio
             foreach (string path in Directory.GetFiles(dir, "*.dat"))
             {
                 string day = Path.GetFileNameWithoutExtension(path);
-                DateTime unused;
                 // Any other .dat file in the folder is skipped, as are names that do not parse as
                 // a date.
                 if (!DateTime.TryParseExact(day, "yyyy-MM-dd",
-                        CultureInfo.InvariantCulture, DateTimeStyles.None, out unused))
+                        CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
                     continue;
                 SecureStore<HistoryData> store = new SecureStore<HistoryData>(path);
                 HistoryData loaded = store.Load();
@@ -163,22 +162,22 @@ namespace SysaRio
                 Merge(history, loaded);
             }
 
-            HistoryData one = legacy.Load();
+            HistoryData legacyData = legacy.Load();
             if (legacy.RecoveredFrom != null && RecoveredFrom == null)
                 RecoveredFrom = legacy.RecoveredFrom;
             // Entries from the older file are merged only if it exists; migrating then makes the
             // next save write every day.
             if (File.Exists(LegacyPath()))
             {
-                Merge(history, one);
+                Merge(history, legacyData);
                 migrating = true;
                 dirty = true;
             }
-            HistoryData stat = sendingStore.Load();
+            HistoryData inFlight = sendingStore.Load();
             // Entries in the sending file go into history and also back into sending, so they stay
             // there until a save covers them.
-            Merge(history, stat);
-            lock (sync) sending.AddRange(stat.Entries);
+            Merge(history, inFlight);
+            lock (sync) sending.AddRange(inFlight.Entries);
 
             // Entries without an id get a new one, and dirty ensures they are written under that
             // stable id.
@@ -213,18 +212,18 @@ namespace SysaRio
             return legacy.FilePath;
         }
 
-        // left không bị sửa. SentAt nhỏ hơn hoặc bằng bản trong history thì bỏ vì bản
+        // incoming không bị sửa. SentAt nhỏ hơn hoặc bằng bản trong history thì bỏ vì bản
         // cũ; còn lại bản mới thắng. Trả về số bản ghi trộn được.
-        public static int Merge(HistoryData history, HistoryData left)
+        public static int Merge(HistoryData history, HistoryData incoming)
         {
-            // byId maps id to index in history. Example: history has A sent at 10:00; A in left at
+            // byId maps id to index in history. Example: history has A sent at 10:00; A in incoming at
             // 10:05 replaces it and counts 1, while A at 10:00 is skipped. Entries without an id
             // are always appended.
             var byId = new Dictionary<string, int>();
             for (int i = 0; i < history.Entries.Count; i++)
                 if (history.Entries[i].Id != null) byId[history.Entries[i].Id] = i;
             int merged = 0;
-            foreach (HistoryEntry e in left.Entries)
+            foreach (HistoryEntry e in incoming.Entries)
             {
                 int at = -1;
                 bool seen = e.Id != null && byId.TryGetValue(e.Id, out at);
@@ -393,9 +392,9 @@ namespace SysaRio
                 Dictionary<string, HistoryEntry> now, was;
                 byDay.TryGetValue(day, out now); saved.TryGetValue(day, out was);
                 string path = Path.Combine(dir, day + ".dat");
-                // recent is non-null when the day lies before the cutoff.
-                string recent = string.CompareOrdinal(day, cutoff) < 0 ? day : null;
-                if (now == null || recent != null)
+                // expired is non-null when the day lies before the cutoff.
+                string expired = string.CompareOrdinal(day, cutoff) < 0 ? day : null;
+                if (now == null || expired != null)
                 {
                     // Chỉ xoá khi archive đã chắc chắn gộp xong; vượt quá giữ thì gộp
                     // thống kê.
@@ -403,7 +402,7 @@ namespace SysaRio
                     lock (sync) written = !statsDirty;
                     // A day with no entries left is deleted at once; an expired day only after the
                     // stats are confirmed written.
-                    if (recent == null || written) { TryDelete(path); saved.Remove(day); }
+                    if (expired == null || written) { TryDelete(path); saved.Remove(day); }
                     continue;
                 }
                 // Unchanged days are skipped, except while migrating.

@@ -133,9 +133,9 @@ namespace SysaRio
                 // lose all of its files at once, and each one would be sent again.
                 if (errors.Count == 0)
                 {
-                    int held = ledger.Prune(DateTime.UtcNow,
+                    int pruned = ledger.Prune(DateTime.UtcNow,
                             found.Where(f => f.Sha256 != null).Select(f => f.Sha256).ToList());
-                    if (held > 0) SaveLedger();
+                    if (pruned > 0) SaveLedger();
                 }
 
                 HashSet<string> present = new HashSet<string>(found.Select(f => f.Path + "|" + f.Sha256));
@@ -145,16 +145,16 @@ namespace SysaRio
 
                 Reclassify();
 
-                // before is taken after Reclassify and becomes the baseline for the next pass; on
+                // keys is taken after Reclassify and becomes the baseline for the next pass; on
                 // the first pass scanKeys is null, so every item counts as added. Example:
                 // previous keys {A,B}, current {A,B,C} gives items 1.
-                HashSet<string> before = new HashSet<string>(watchItems.Select(f => AutoRules.ScanKey(f.File)));
+                HashSet<string> keys = new HashSet<string>(watchItems.Select(f => AutoRules.ScanKey(f.File)));
                 bool fresh = scanKeys != null;
                 List<WatchItem> added = fresh ? watchItems.Where(f => !scanKeys.Contains(AutoRules.ScanKey(f.File))).ToList() : watchItems;
                 lastScan = new Dictionary<string, object> { { "at", Iso(DateTime.UtcNow) }, { "items", added.Count },
                     { "fresh", fresh }, { "waiting", added.Count(f => AutoRules.GroupOf(f.State) == "waiting") },
                     { "skipped", added.Count(f => f.State == AutoRules.Skip) } };
-                scanKeys = before;
+                scanKeys = keys;
                 EmitWatch();
                 return true;
             }

@@ -282,11 +282,10 @@ internal partial class HostForm : Form
         if (error != null)
             throw new ArgumentException(error);
         string since = (Str(args, "sinceDate") ?? "").Trim();
-        DateTime ignored;
         // An empty start date is allowed and means no start date; anything else must be exactly
         // year-month-day in invariant culture.
         if (since.Length > 0 && !DateTime.TryParseExact(since, "yyyy-MM-dd", CultureInfo.InvariantCulture,
-            DateTimeStyles.None, out ignored))
+            DateTimeStyles.None, out _))
             throw new ArgumentException("Ngày bắt đầu không hợp lệ.");
         // Flags count as true only when the page sent a real boolean true; a missing key or a
         // string gives false.
@@ -298,11 +297,11 @@ internal partial class HostForm : Form
         // passes this check even when logged out.
         if (turningOn && (EndExpiredSession() || api == null))
             throw new ApiException(ApiClient.SessionExpiredMessage);
-        bool was = Get(args, "runAtStartup") as bool? == true;
+        bool startup = Get(args, "runAtStartup") as bool? == true;
         // The startup registration is changed only when it differs from the current state, and it
         // happens after all validation has passed.
-        if (was != RunAtStartup.IsOn())
-            RunAtStartup.Set(was);
+        if (startup != RunAtStartup.IsOn())
+            RunAtStartup.Set(startup);
         settings.BhytFolder = bhyt;
         settings.DichVuFolder = dv;
         settings.GkskFolder = gksk;

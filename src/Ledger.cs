@@ -170,7 +170,7 @@ namespace SysaRio
             var fresh = new System.Collections.Generic.Dictionary<string, DayTotal>();
             foreach (HistoryEntry e in entries)
             {
-                var tiny = new DayTotal
+                var total = new DayTotal
                 {
                     Account = e.Account,
                     BaseUrl = e.BaseUrl,
@@ -180,8 +180,8 @@ namespace SysaRio
                 };
                 DayTotal acc;
                 // The first entry seen for a key becomes that key's accumulator.
-                if (!fresh.TryGetValue(tiny.Key(), out acc))
-                    fresh[tiny.Key()] = acc = tiny;
+                if (!fresh.TryGetValue(total.Key(), out acc))
+                    fresh[total.Key()] = acc = total;
                 // Counting through a throwaway DayStats reuses AutoRules.Count, so archived totals
                 // are classified exactly as live entries are.
                 var c = new DayStats();

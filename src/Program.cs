@@ -67,7 +67,7 @@ namespace SysaRio
             using (var mutex = new Mutex(true, @"Global\SysaRio-" + sid, out bool owned))
             {
                 string showName = @"Global\SysaRio-Show-" + sid;
-                EventWaitHandle show2 = null;
+                EventWaitHandle showSignal = null;
                 if (!owned)
                 {
                     // Tell the running copy to raise itself.
@@ -98,9 +98,9 @@ namespace SysaRio
                 try
                 {
                     // AutoReset means each Set wakes a single wait, so each extra launch produces
-                    // one raise request; if creation throws, show2 stays null and HostForm
+                    // one raise request; if creation throws, showSignal stays null and HostForm
                     // receives null.
-                    show2 = new EventWaitHandle(false, EventResetMode.AutoReset, showName, out bool created);
+                    showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, showName, out _);
                 }
                 catch (UnauthorizedAccessException) { }
                 catch (WaitHandleCannotBeOpenedException) { }
@@ -127,7 +127,7 @@ namespace SysaRio
                 Application.ThreadException += (s, e) =>
                     MessageBox.Show("Lỗi: " + e.Exception.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                Run(tray, show2);
+                Run(tray, showSignal);
             }
         }
 

@@ -160,7 +160,7 @@ namespace SysaRio
                     {
                         // CheckGksk returns null for a valid file, so any returned text marks it
                         // bad and becomes the Detail.
-                        h.Detail = Envelope.CheckGksk(data, out string bad);
+                        h.Detail = Envelope.CheckGksk(data, out _);
                         h.BadXml = h.Detail != null;
                     }
                     else if (Envelope.ReadMaCskcb(data) == null)
@@ -286,14 +286,14 @@ namespace SysaRio
         private static string FolderError(string f, ICollection<string> offered, params string[] saved)
         {
             // A saved path was already authorised.
-            var normalised = saved.Any(s => string.Equals(f, SafeNormalize(s),
+            var wasSaved = saved.Any(s => string.Equals(f, SafeNormalize(s),
                 StringComparison.OrdinalIgnoreCase));
             // Saved entries are normalised before comparison, while f is compared as passed.
-            if (!normalised && !offered.Contains(f, StringComparer.OrdinalIgnoreCase))
+            if (!wasSaved && !offered.Contains(f, StringComparer.OrdinalIgnoreCase))
                 return "Thư mục không được chọn qua công cụ. Bấm Chọn thư mục rồi lưu lại.";
             // A saved path that is unreachable right now (a network drive still connecting)
             // is not a reason to refuse.
-            return !normalised && !Directory.Exists(f)
+            return !wasSaved && !Directory.Exists(f)
                 ? "Thư mục không tồn tại hoặc không đọc được: " + f : null;
         }
 
