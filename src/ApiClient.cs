@@ -119,7 +119,7 @@ namespace SysaRio {
         // Seam cho kiểm thử: hai hàm này quyết định nhịp làm mới và cách chờ
         // trong lúc bị chặn lượt gửi, nên phải thay được không-đợi và đồng hồ
         // ảo trong bộ kiểm thử.
-        public Func<System.DateTime> Clock = () => DateTime.UtcNow;
+        public Func<DateTime> Clock = () => DateTime.UtcNow;
         public Func<TimeSpan, Task> Delay = Task.Delay;
         // Hạn thở lúc đăng xuất: khi máy chủ không nhả lượt gửi, đăng xuất
         // vẫn xong ngay — vô hiệu phiên cục bộ mới là việc thật sự.
@@ -287,7 +287,7 @@ namespace SysaRio {
             // Hạn thở cho nghi thức làm mới: máy chủ không trả lời thì chịu
             // thua để lượt gửi phía sau dùng tiếp phiên cũ (còn hợp lệ) thay
             // vì kẹt cả tiếng ở đây rồi mới thấy "phiên đã hết hạn".
-            using (var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20))) {
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(20))) {
             var r = await SendAsync(HttpMethod.Post, "/api/auth/refresh", RefreshBody(), false, cancel.Token);
             // After its timeout LogoutAsync can end the session without taking the gate; checking
             // closed after the await keeps a late refresh reply from restoring the session.
@@ -335,7 +335,7 @@ namespace SysaRio {
         {
             // One cancellation source bounds both the wait for the gate and the logout request, so
             // a server that holds the upload slot cannot stall logout beyond LogoutTimeout.
-            using (var timeout = new System.Threading.CancellationTokenSource(LogoutTimeout)) {
+            using (var timeout = new CancellationTokenSource(LogoutTimeout)) {
             try { await gate.WaitAsync(timeout.Token); }
             catch (OperationCanceledException) { EndSession(); return; }
             try {
@@ -594,7 +594,7 @@ namespace SysaRio {
         /// TaskCanceledException, and cancel.IsCancellationRequested tells them apart.
         /// </summary>
         private async Task<Reply> SendAsync(HttpMethod method, string path, string json, bool auth,
-            System.Threading.CancellationToken cancel = default(System.Threading.CancellationToken))
+            CancellationToken cancel = default(CancellationToken))
         {
             var reply = new Reply();
             try {

@@ -9,9 +9,10 @@
  * as a UTC+7 yyyy-MM-dd string compared ordinally.
  */
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using SysaRio;
 
 namespace SysaRio
 {
@@ -89,10 +90,10 @@ namespace SysaRio
             // With no styles, surrounding spaces or a null input fail the parse and fall back to
             // the default; the result has Unspecified kind.
             if (!DateTime.TryParseExact(sinceDate, "yyyy-MM-dd",
-                System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out since))
+                CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out since))
                 since = DateTime.ParseExact(DefaultSinceDate, "yyyy-MM-dd",
-                    System.Globalization.CultureInfo.InvariantCulture);
+                    CultureInfo.InvariantCulture);
             return since;
         }
 
@@ -148,7 +149,7 @@ namespace SysaRio
             return Retry;
         }
 
-        public static bool ShouldDelete(HistoryEntry e, string currentSha, string fileDir, System.Collections.Generic.IList<string> watchedFolders)
+        public static bool ShouldDelete(HistoryEntry e, string currentSha, string fileDir, IList<string> watchedFolders)
         {
             // Only a completed entry with zero rejected records can lead to archiving.
             if (e == null || e.Status != "completed" || e.Rejected != 0)
@@ -182,12 +183,12 @@ namespace SysaRio
             return dest;
         }
 
-        public static System.Collections.Generic.List<WatchItem> Classify(
-            System.Collections.Generic.IEnumerable<WatchedFile> files,System.Collections.Generic.IEnumerable<HistoryEntry> entries,SentLedger ledger,string baseUrl,string account,System.Collections.Generic.ICollection<string> sendingPaths)
+        public static List<WatchItem> Classify(
+            IEnumerable<WatchedFile> files,IEnumerable<HistoryEntry> entries,SentLedger ledger,string baseUrl,string account,ICollection<string> sendingPaths)
         {
             // Newest entry per hash by SentAt; on equal times the first one seen is kept, and
             // entries without a hash are ignored.
-            var latest = new System.Collections.Generic.Dictionary<string, HistoryEntry>(StringComparer.OrdinalIgnoreCase);
+            var latest = new Dictionary<string, HistoryEntry>(StringComparer.OrdinalIgnoreCase);
             foreach (HistoryEntry e in entries)
             {
                 if (e.Sha256 == null)
@@ -199,13 +200,13 @@ namespace SysaRio
 
             // Only ledger rows for the current server and account count, so the same content sent
             // elsewhere is still New here.
-            var sent = new System.Collections.Generic.HashSet<string>(
+            var sent = new HashSet<string>(
                 ledger.Items.Where(i => string.Equals(i.BaseUrl, baseUrl, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(i.Account, account, StringComparison.OrdinalIgnoreCase)
                     && i.Sha256 != null).Select(i => i.Sha256), StringComparer.OrdinalIgnoreCase);
 
-            var result = new System.Collections.Generic.List<WatchItem>();
-            System.Collections.Generic.Dictionary<string, HistoryEntry> received = null;
+            var result = new List<WatchItem>();
+            Dictionary<string, HistoryEntry> received = null;
             foreach (WatchedFile f in files)
             {
                 var item = new WatchItem { File = f };
@@ -248,10 +249,10 @@ namespace SysaRio
         }
 
         /// <summary>Lượt đã nhận gần nhất cho từng đường dẫn file.</summary>
-        static System.Collections.Generic.Dictionary<string, HistoryEntry> ReceivedByPath(
-            System.Collections.Generic.IEnumerable<HistoryEntry> entries)
+        static Dictionary<string, HistoryEntry> ReceivedByPath(
+            IEnumerable<HistoryEntry> entries)
         {
-            var byPath = new System.Collections.Generic.Dictionary<string, HistoryEntry>(StringComparer.OrdinalIgnoreCase);
+            var byPath = new Dictionary<string, HistoryEntry>(StringComparer.OrdinalIgnoreCase);
             foreach (HistoryEntry e in entries)
             {
                 // Entries without a path, entries not received and failed entries are excluded;
@@ -276,9 +277,9 @@ namespace SysaRio
         }
 
         /// <summary>Tổng mỗi nhóm; nhóm bỏ qua còn đếm theo lý do.</summary>
-        public static WatchCounts CountWatch(System.Collections.Generic.IEnumerable<WatchItem> items)
+        public static WatchCounts CountWatch(IEnumerable<WatchItem> items)
         {
-            var c = new WatchCounts { SkipBy = new System.Collections.Generic.Dictionary<string, int>() };
+            var c = new WatchCounts { SkipBy = new Dictionary<string, int>() };
             foreach (WatchItem item in items)
             {
                 c.Total++;
@@ -308,16 +309,16 @@ namespace SysaRio
         }
 
         /// <summary>Những mục «new» và «retry», mỗi sha256 một lần.</summary>
-        public static System.Collections.Generic.List<WatchItem> Eligible(System.Collections.Generic.IEnumerable<WatchItem> items)
+        public static List<WatchItem> Eligible(IEnumerable<WatchItem> items)
         {
             return Eligible(items, null);
         }
 
-        public static System.Collections.Generic.List<WatchItem> Eligible(
-            System.Collections.Generic.IEnumerable<WatchItem> items,
-            System.Collections.Generic.ICollection<string> sendingPaths)
+        public static List<WatchItem> Eligible(
+            IEnumerable<WatchItem> items,
+            ICollection<string> sendingPaths)
         {
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Sorting by write time before de-duplication keeps the oldest file among copies with
             // the same hash; Classify never gives New or Retry to a file without a hash.
             return items.Where(i => i.State == New || i.State == Retry)
@@ -327,9 +328,9 @@ namespace SysaRio
                 .ToList();
         }
 
-        public static TimeSpan NextScanDelay(System.Collections.Generic.IEnumerable<WatchItem> items, DateTime nowUtc,TimeSpan interval, bool sentAny)
+        public static TimeSpan NextScanDelay(IEnumerable<WatchItem> items, DateTime nowUtc,TimeSpan interval, bool sentAny)
         {
-            System.Collections.Generic.List<WatchItem> itemList = items.ToList();
+            List<WatchItem> itemList = items.ToList();
             TimeSpan next = NextDelay(itemList, nowUtc, interval);
             // Writing files are capped at one minute so they are re-examined soon after their
             // 60-second window ends.
@@ -343,10 +344,10 @@ namespace SysaRio
             return next;
         }
 
-        public static System.Collections.Generic.List<WatchItem> CapRows(System.Collections.Generic.IEnumerable<WatchItem> items, int perReason)
+        public static List<WatchItem> CapRows(IEnumerable<WatchItem> items, int perReason)
         {
-            var used = new System.Collections.Generic.Dictionary<string, int>();
-            var kept = new System.Collections.Generic.List<WatchItem>();
+            var used = new Dictionary<string, int>();
+            var kept = new List<WatchItem>();
             // Newest first, so the per-key limit drops the oldest Skip and Sent rows; every other
             // state is always kept.
             foreach (WatchItem it in items.OrderByDescending(x => x.File.InFolderUtc))
@@ -376,9 +377,9 @@ namespace SysaRio
             return f.Path + "|" + f.Size + "|" + f.LastWriteUtc.Ticks;
         }
 
-        public static System.Collections.Generic.List<WatchItem> Queue(System.Collections.Generic.IEnumerable<WatchItem> items, DateTime nowUtc)
+        public static List<WatchItem> Queue(IEnumerable<WatchItem> items, DateTime nowUtc)
         {
-            var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Unlike Eligible, Retry items wait until NextAttemptUtc is reached, unless none is
             // set; Retry from Classify always has a Latest entry.
             return items.Where(i => i.State == New || (i.State == Retry && (!i.Latest.NextAttemptUtc.HasValue || i.Latest.NextAttemptUtc.Value <= nowUtc)))
@@ -414,7 +415,7 @@ namespace SysaRio
         }
 
         /// <summary>Thời gian chờ tới lần soát kế tiếp: không ngắn hơn 5 giây.</summary>
-        public static TimeSpan NextDelay(System.Collections.Generic.IEnumerable<WatchItem> items, DateTime nowUtc, TimeSpan interval)
+        public static TimeSpan NextDelay(IEnumerable<WatchItem> items, DateTime nowUtc, TimeSpan interval)
         {
             TimeSpan delay = interval;
             foreach (WatchItem item in items)
@@ -433,7 +434,7 @@ namespace SysaRio
             return delay;
         }
 
-        public static DayStats Total(System.Collections.Generic.IEnumerable<DayStats> days)
+        public static DayStats Total(IEnumerable<DayStats> days)
         {
             // Day and Archived keep their defaults; only the counters are summed.
             var t = new DayStats();
@@ -468,7 +469,7 @@ namespace SysaRio
         public static string DayOf(DateTime sentAtUtc)
         {
             // Example: 18:30 UTC already falls on the next calendar day here.
-            return sentAtUtc.AddHours(7).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            return sentAtUtc.AddHours(7).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         /// <summary>Ngày đầu của khoảng 12 tháng: đầu tháng, mười một tháng trước tháng hiện tại (giờ Việt Nam).</summary>
@@ -477,7 +478,7 @@ namespace SysaRio
             DateTime local = nowUtc.AddHours(7);
             // Starting from the first of the current month and stepping back 11 months covers 12
             // calendar months including the current one.
-            return new DateTime(local.Year, local.Month, 1).AddMonths(-11).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            return new DateTime(local.Year, local.Month, 1).AddMonths(-11).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         public static void Count(DayStats d, HistoryEntry e)
@@ -520,20 +521,20 @@ namespace SysaRio
             return (string.IsNullOrEmpty(txnType) || entryTxn == txnType) && (!auto.HasValue || entryAuto == auto.Value);
         }
 
-        public static System.Collections.Generic.List<DayStats> Stats(System.Collections.Generic.IEnumerable<HistoryEntry> entries, DateTime nowUtc, string txnType, bool? auto)
+        public static List<DayStats> Stats(IEnumerable<HistoryEntry> entries, DateTime nowUtc, string txnType, bool? auto)
         {
             return Stats(entries, new DayTotal[0], nowUtc, txnType, auto);
         }
 
-        public static System.Collections.Generic.List<DayStats> Stats(
-            System.Collections.Generic.IEnumerable<HistoryEntry> entries, System.Collections.Generic.IEnumerable<DayTotal> archived,DateTime nowUtc, string txnType, bool? auto)
+        public static List<DayStats> Stats(
+            IEnumerable<HistoryEntry> entries, IEnumerable<DayTotal> archived,DateTime nowUtc, string txnType, bool? auto)
         {
             // Live entries are filtered by exact instant, 30 days before now, while archived rows
             // are filtered by day string from that instant's day.
             DateTime from = nowUtc.AddDays(-30);
-            var byDay = new System.Collections.Generic.Dictionary<string, DayStats>();
+            var byDay = new Dictionary<string, DayStats>();
             // Ngày còn bản ghi trong sổ thì không lấy tổng lưu trữ.
-            var liveDays = new System.Collections.Generic.HashSet<string>();
+            var liveDays = new HashSet<string>();
 
             foreach (HistoryEntry e in entries)
             {
@@ -568,14 +569,14 @@ namespace SysaRio
             return byDay.Values.OrderByDescending(d => d.Day, StringComparer.Ordinal).ToList();
         }
 
-        public static System.Collections.Generic.List<DayStats> Months(
-            System.Collections.Generic.IEnumerable<HistoryEntry> entries, System.Collections.Generic.IEnumerable<DayTotal> archived, DateTime nowUtc, string txnType, bool? auto)
+        public static List<DayStats> Months(
+            IEnumerable<HistoryEntry> entries, IEnumerable<DayTotal> archived, DateTime nowUtc, string txnType, bool? auto)
         {
             // Months take their window from FirstMonth, unlike Stats, which uses a rolling 30
             // days.
             string firstDay = FirstMonth(nowUtc);
-            var months = new System.Collections.Generic.Dictionary<string, DayStats>();
-            var liveDays = new System.Collections.Generic.HashSet<string>();
+            var months = new Dictionary<string, DayStats>();
+            var liveDays = new HashSet<string>();
 
             Func<string, DayStats> bucket = day =>
             {

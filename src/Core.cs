@@ -762,11 +762,11 @@ namespace SysaRio
 
         // MaxJsonLength mặc định nhỏ; lịch sử nhiều kết quả (danh mục lỗi) vượt trần thì Load
         // không đọc nổi, lại chuyển file sang .bad mất.
-        static System.Web.Script.Serialization.JavaScriptSerializer Serializer()
+        static JavaScriptSerializer Serializer()
         {
             // A new serializer per call with the length limit raised to int.MaxValue, used for
             // both reading and writing.
-            return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            return new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         }
     }
 }

@@ -31,7 +31,7 @@ namespace SysaRio
                     // TrySave returning non-null leaves sessionDirty set, so the next tick copies
                     // the session and tries the save again.
                     api.CopySessionTo(settings);
-                    sessionDirty = TrySave<Settings>(settingsStore, settings) != null;
+                    sessionDirty = TrySave(settingsStore, settings) != null;
                 }
                 RefreshAsync(api);
             }
@@ -285,7 +285,7 @@ namespace SysaRio
                         OnFailed(entry);
                     }
                     SaveHistory();
-                    EmitEntries(new HistoryEntry[] { entry });
+                    EmitEntries(entry);
                     if (!wasCompleted && entry.Status == "completed")
                     {
                         // Cleanup runs only after the new status has been saved and emitted, and

@@ -158,7 +158,7 @@ internal partial class HostForm : Form
         {
             history.Entries.Add(entry);
         }
-        EmitEntries(new[] { entry });
+        EmitEntries(entry);
         string? error;
         try
         {
@@ -361,7 +361,7 @@ internal partial class HostForm : Form
                         SaveLedger();
                     }
                     SaveHistory();
-                    EmitEntries(new[] { entry });
+                    EmitEntries(entry);
                     if (!auto)
                     {
                         Emit("pushed", new Dictionary<string, object?>

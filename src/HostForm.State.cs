@@ -44,9 +44,9 @@ internal partial class HostForm : Form
         // ledger while the UI changes it.
         var snapshot = LedgerSnapshot();
         pendingLedgerSave = Task.Run(
-            (Func<string>)delegate
+            delegate
             {
-                return TrySave<SentLedger>(ledgerStore, snapshot);
+                return TrySave(ledgerStore, snapshot);
             }
         );
         pendingLedgerSave.ContinueWith(

@@ -96,8 +96,7 @@ namespace SysaRio
         {
             // Runs the disk reads on a thread-pool thread so the UI thread stays responsive. The
             // await then resumes on the form's context.
-            var built = await Task.Run(() => FileInfos(paths));
-            return built;
+            return await Task.Run(() => FileInfos(paths));
         }
         /// <summary>
         /// Each path is either a folder, whose top-level XML files are taken in case-insensitive

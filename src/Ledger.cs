@@ -75,12 +75,12 @@ namespace SysaRio
         /// một tháng được giữ (cutoff strict `&lt;`). File vẫn còn trong thư mục được giữ vô hạn để
         /// chặn gửi lại.
         /// </summary>
-        public int Prune(DateTime nowUtc, System.Collections.Generic.ICollection<string> presentShas)
+        public int Prune(DateTime nowUtc, ICollection<string> presentShas)
         {
             // A null presentShas acts as an empty set, so every row older than the cutoff is
             // dropped; hash lookup ignores case.
-            var present = new System.Collections.Generic.HashSet<string>(
-                presentShas ?? (System.Collections.Generic.ICollection<string>)new string[0],
+            var present = new HashSet<string>(
+                presentShas ?? new string[0],
                 StringComparer.OrdinalIgnoreCase);
             // AddMonths clamps to the end of a shorter month, so the cutoff from the 31st falls on
             // the previous month's last day.
@@ -165,9 +165,9 @@ namespace SysaRio
         /// <summary>
         /// Lấy tổng ngày từ các bản ghi, thay tổng cũ của cùng khóa, rồi cắt phần cũ hơn 12 tháng.
         /// </summary>
-        public bool Archive(System.Collections.Generic.IEnumerable<HistoryEntry> entries, DateTime nowUtc)
+        public bool Archive(IEnumerable<HistoryEntry> entries, DateTime nowUtc)
         {
-            var fresh = new System.Collections.Generic.Dictionary<string, DayTotal>();
+            var fresh = new Dictionary<string, DayTotal>();
             foreach (HistoryEntry e in entries)
             {
                 var total = new DayTotal
@@ -218,7 +218,7 @@ namespace SysaRio
         /// <summary>
         /// Maps a skip reason code, or an empty string for none, to its count.
         /// </summary>
-        public System.Collections.Generic.Dictionary<string, int> SkipBy;
+        public Dictionary<string, int> SkipBy;
     }
 
     public class WatchItem
