@@ -448,8 +448,8 @@ namespace SysaRio {
                 if (gksk) {
                     // CheckGksk returns an error text or null and puts out the sender code; a null
                     // error without a sender still falls through to the check below.
-                    string gksError = Envelope.CheckGksk(raw, out sender);
-                    if (gksError != null) { error = "Không đúng mẫu XML GKSK lái xe: " + gksError + "."; return; }
+                    string gkskError = Envelope.CheckGksk(raw, out sender);
+                    if (gkskError != null) { error = "Không đúng mẫu XML GKSK lái xe: " + gkskError + "."; return; }
                 }
                 else { sender = Envelope.ReadMaCskcb(raw); }
                 if (sender == null) {
