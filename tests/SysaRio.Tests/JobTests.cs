@@ -354,7 +354,9 @@ namespace SysaRio.Tests
                 page.Ok("drop", null, new[] { kept });
                 mark = page.Mark;
                 page.Ok("send", new { files = new[] { ToSend(kept, Kinds.Gksk) } });
-                page.Event("batchDone", from: mark);
+                // Its third row comes once the move has failed and left the note.
+                int rows = 0;
+                page.Event("entries", d => List(d["entries"]).Any(e => Str(e, "filePath") == kept) && ++rows == 3, from: mark);
                 page.Ok("scanNow");
                 page.Event("watch", d => List(d["files"]).Any(f => Str(f, "path") == kept
                     && (Str(f, "note") ?? "").StartsWith("Không chuyển được file vào thư mục lưu trữ")), from: mark);
